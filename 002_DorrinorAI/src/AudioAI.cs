@@ -224,7 +224,7 @@ public static class AudioAI
             // "stepfun" works here only when an explicit endpoint is given.
             endpoint = provider.ToLowerInvariant() switch
             {
-                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/inference/",
+                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/realtime",
                 _ => throw new ArgumentException($"未知的提供商: {provider}，请手动指定 endpoint 参数")
             };
         }
@@ -336,7 +336,7 @@ public static class AudioAI
         {
             endpoint = provider.ToLowerInvariant() switch
             {
-                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/inference/",
+                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/realtime",
                 _ => throw new ArgumentException($"未知的提供商: {provider}，请手动指定 endpoint 参数")
             };
         }
@@ -386,7 +386,7 @@ public static class AudioAI
         DorrinorAI.EnsureInitialized();
 
         // 创建麦克风音频源
-        await using var audioSource = DorrinorAI.CreateMicrophoneAudioSource();
+        await using var audioSource = DorrinorAI.CreateMicrophoneAudioSource(silenceThreshold, silenceDurationMs);
 
         // 调用自定义音频源流式识别
         await foreach (var chunk in TranscribeStreamAsync(audioSource, config, cancellationToken))
@@ -448,7 +448,7 @@ public static class AudioAI
         {
             endpoint = provider.ToLowerInvariant() switch
             {
-                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/inference/",
+                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/realtime",
                 _ => throw new ArgumentException($"未知的提供商: {provider}，请手动指定 endpoint 参数")
             };
         }
@@ -581,7 +581,7 @@ public static class AudioAI
         Logger.Info("创建实时转录会话（麦克风模式）");
 
         // 创建麦克风音频源
-        var audioSource = DorrinorAI.CreateMicrophoneAudioSource();
+        var audioSource = DorrinorAI.CreateMicrophoneAudioSource(silenceThreshold, silenceDurationMs);
 
         // The audio source is referenced only by the returned session. Disposing the session is
         // the caller's only handle on it.
@@ -640,7 +640,7 @@ public static class AudioAI
             // other provider needs an explicit endpoint.
             endpoint = provider.ToLowerInvariant() switch
             {
-                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/inference/",
+                "aliyun" => "wss://dashscope.aliyuncs.com/api-ws/v1/realtime",
                 _ => throw new ArgumentException($"未知的提供商: {provider}，请手动指定 endpoint 参数")
             };
         }
@@ -721,8 +721,11 @@ public static class AudioAI
             }
             finally
             {
-                // Completing in finally means ReadAllAsync ends on every path. Any event raised
-                // after this point fails TryWrite and its text is dropped.
+                // The service sends a segment's transcript only after the silence that ends it, so
+                // the last transcripts arrive after SpeechEnded. Disposing the session waits for
+                // them before the writer completes; completing in finally means ReadAllAsync ends
+                // on every path.
+                await session.DisposeAsync();
                 channel.Writer.Complete();
             }
         }, cancellationToken);

@@ -357,7 +357,7 @@ namespace Dorrinor.AI
                 // 使用预定义的提供商配置
                 if (provider.ToLowerInvariant() == "aliyun")
                 {
-                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/inference/";
+                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/realtime";
                 }
                 else
                 {
@@ -436,7 +436,7 @@ namespace Dorrinor.AI
             {
                 if (provider.ToLowerInvariant() == "aliyun")
                 {
-                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/inference/";
+                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/realtime";
                 }
                 else
                 {
@@ -478,7 +478,7 @@ namespace Dorrinor.AI
             // await using disposes the microphone source when enumeration ends, including an early
             // break. On platforms other than Windows the creation throws before any session
             // exists.
-            await using var audioSource = CreateMicrophoneAudioSource();
+            await using var audioSource = CreateMicrophoneAudioSource(silenceThreshold, silenceDurationMs);
             await foreach (var chunk in TranscribeStreamAsync(audioSource, config, cancellationToken))
             {
                 yield return chunk;
@@ -517,7 +517,7 @@ namespace Dorrinor.AI
             {
                 if (provider.ToLowerInvariant() == "aliyun")
                 {
-                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/inference/";
+                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/realtime";
                 }
                 else
                 {
@@ -599,7 +599,7 @@ namespace Dorrinor.AI
 
             Logger.Info("创建实时转录会话（麦克风模式）");
             // This method keeps no reference to the source after handing it to the session.
-            var audioSource = CreateMicrophoneAudioSource();
+            var audioSource = CreateMicrophoneAudioSource(silenceThreshold, silenceDurationMs);
             return new RealtimeTranscriptionSession(config, audioSource);
         }
 
@@ -633,7 +633,7 @@ namespace Dorrinor.AI
             {
                 if (provider.ToLowerInvariant() == "aliyun")
                 {
-                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/inference/";
+                    endpoint = "wss://dashscope.aliyuncs.com/api-ws/v1/realtime";
                 }
                 else
                 {
@@ -678,18 +678,83 @@ namespace Dorrinor.AI
         }
 
         /// <summary>
-        /// Returned only on Windows by CreateMicrophoneAudioSource. It holds no resources, so
-        /// disposal completes immediately.
+        /// Returned only on Windows by CreateMicrophoneAudioSource. Captures the default microphone
+        /// with NAudio at 16 kHz, 16-bit, mono in 100 ms buffers, and ends the stream once the level
+        /// has stayed at or below silenceThreshold for longer than silenceDurationMs after speech.
         /// </summary>
         private sealed class MicrophoneAudioSource : IRealtimeAudioSource
         {
-            public IAsyncEnumerable<byte[]> GetAudioChunksAsync(CancellationToken cancellationToken = default)
+            private readonly float _silenceThreshold;
+            private readonly int _silenceDurationMs;
+            private readonly Channel<byte[]> _buffers = Channel.CreateUnbounded<byte[]>();
+            private NAudio.Wave.WaveInEvent? _waveIn;
+
+            public MicrophoneAudioSource(float silenceThreshold, int silenceDurationMs)
             {
-                throw new PlatformNotSupportedException("当前环境不支持默认麦克风采集，请在 Windows 上运行或提供自定义音频源。");
+                _silenceThreshold = silenceThreshold;
+                _silenceDurationMs = silenceDurationMs;
+            }
+
+            public async IAsyncEnumerable<byte[]> GetAudioChunksAsync(
+                [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+            {
+                _waveIn = new NAudio.Wave.WaveInEvent
+                {
+                    WaveFormat = new NAudio.Wave.WaveFormat(16000, 16, 1), // 16kHz, 16bit, 单声道
+                    BufferMilliseconds = 100
+                };
+                // The device thread only copies each buffer into the channel, so recording never
+                // waits on the session's sends.
+                _waveIn.DataAvailable += (sender, e) => _buffers.Writer.TryWrite(e.Buffer.AsSpan(0, e.BytesRecorded).ToArray());
+                _waveIn.RecordingStopped += (sender, e) => _buffers.Writer.TryComplete(e.Exception);
+                _waveIn.StartRecording();
+                Logger.Info("🎤 麦克风录音已开始");
+
+                var isSpeaking = false;
+                var lastSpeechTime = DateTime.Now;
+                // Cancellation throws from the read, which the session reports as the end of speech.
+                await foreach (var buffer in _buffers.Reader.ReadAllAsync(cancellationToken))
+                {
+                    yield return buffer;
+
+                    // 检测语音活动
+                    if (CalculateAudioLevel(buffer, buffer.Length) > _silenceThreshold)
+                    {
+                        isSpeaking = true;
+                        lastSpeechTime = DateTime.Now;
+                    }
+                    else if (isSpeaking && (DateTime.Now - lastSpeechTime).TotalMilliseconds > _silenceDurationMs)
+                    {
+                        Logger.Info("检测到语音结束");
+                        yield break;
+                    }
+                }
+            }
+
+            /// <summary>
+            /// 计算音频音量：16 位小端采样的平均绝对值，归一化到 0-1
+            /// </summary>
+            private static float CalculateAudioLevel(byte[] buffer, int bytesRecorded)
+            {
+                float sum = 0;
+                for (int i = 0; i + 1 < bytesRecorded; i += 2)
+                {
+                    short sample = (short)(buffer[i] | (buffer[i + 1] << 8));
+                    sum += Math.Abs((long)sample);
+                }
+                return bytesRecorded < 2 ? 0 : sum / (bytesRecorded / 2) / 32768f;
             }
 
             public ValueTask DisposeAsync()
             {
+                // 停止并释放录音设备
+                if (_waveIn != null)
+                {
+                    _waveIn.StopRecording();
+                    _waveIn.Dispose();
+                    _waveIn = null;
+                }
+                _buffers.Writer.TryComplete();
                 return ValueTask.CompletedTask;
             }
         }
@@ -761,8 +826,10 @@ namespace Dorrinor.AI
                 }
                 finally
                 {
-                    // Completing the writer in finally is what lets the read loop below finish.
-                    // Without it the consumer would wait forever after the session ends or fails.
+                    // The last transcripts arrive after SpeechEnded, so the session is disposed
+                    // (which waits for them) before the writer completes. Completing the writer in
+                    // finally is what lets the read loop below finish.
+                    await session.DisposeAsync();
                     channel.Writer.Complete();
                 }
             }, cancellationToken);
@@ -778,7 +845,7 @@ namespace Dorrinor.AI
             await session.DisposeAsync();
         }
 
-        internal static IRealtimeAudioSource CreateMicrophoneAudioSource()
+        internal static IRealtimeAudioSource CreateMicrophoneAudioSource(float silenceThreshold, int silenceDurationMs)
         {
             // Checked before any source object exists, so callers on other platforms fail at
             // creation.
@@ -787,7 +854,7 @@ namespace Dorrinor.AI
                 throw new PlatformNotSupportedException("麦克风实时识别默认实现仅支持 Windows，请在非 Windows 环境提供自定义音频源。");
             }
 
-            return new MicrophoneAudioSource();
+            return new MicrophoneAudioSource(silenceThreshold, silenceDurationMs);
         }
     }
 }

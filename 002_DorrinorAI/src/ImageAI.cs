@@ -69,7 +69,7 @@ public static class ImageAI
             var result = await client.ChatAsync(
                 prompt: messageContent,
                 systemPrompt: systemPrompt,
-                enableThinking: false,
+                useReasoningMode: false,
                 temperature: temperature,
                 topP: topP);
 
@@ -184,7 +184,7 @@ public static class ImageAI
         var streamEnumerator = client.ChatStreamAsync(
             prompt: messageContent,
             systemPrompt: systemPrompt,
-            enableThinking: false,
+            useReasoningMode: false,
             temperature: temperature,
             topP: topP,
             cancellationToken: cancellationToken,

@@ -1,5 +1,6 @@
-using Dorrinor.AI.Internal.Services;
-using Dorrinor.AI.Models;
+using Dorrinor.AI.Infrastructure.Services;
+using Dorrinor.AI.Infrastructure.Services.Clients;
+using Dorrinor.AI.Models.Configuration;
 
 namespace Dorrinor.AI.Examples;
 
@@ -39,7 +40,7 @@ public static class OllamaServiceExample
     public static async Task RunExample()
     {
         // 使用本地Ollama服务
-        using var service = new OllamaService(LLModel.Ollama.Qwen3_8B);
+        using var service = new OllamaClient(ModelRegistry.Resolve(LLModel.Ollama.QWen3_8B));
         
         // 示例1: 非流式调用
         Console.WriteLine("=== 非流式调用示例 ===");
@@ -48,7 +49,7 @@ public static class OllamaServiceExample
         var result1 = await service.ChatAsync(
             "什么是人工智能？", 
             systemPrompt: "你是一个专业的AI助手"
-        , enableThinking: true);
+        , useReasoningMode: true, temperature: 0.1, topP: 0.1);
         
         Console.WriteLine($"推理过程: {result1.Reasoning}");
         Console.WriteLine($"答案: {result1.Answer}");
@@ -61,7 +62,8 @@ public static class OllamaServiceExample
         // block.
         await foreach (var result2 in service.ChatStreamAsync(
             "简单介绍一下机器学习",
-            callback: chunk => Console.Write(chunk.Content ?? "")))
+            systemPrompt: null!, useReasoningMode: false, temperature: 0.1, topP: 0.1, cancellationToken: default,
+            onTokenReceived: chunk => Console.Write(chunk.Content ?? "")))
         {
             Console.WriteLine($"\n\n=== 性能统计 ===");
             Console.WriteLine($"输入tokens: {result2.InputTokens}");

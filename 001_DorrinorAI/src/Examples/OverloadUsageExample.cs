@@ -41,11 +41,11 @@ public static class OverloadUsageExample
             // 使用预配置的模型对象
             var result = await DorrinorAI.ThinkAsync(
                 "什么是人工智能？请简要介绍。",
-                Models.LLModel.Aliyun.QWen_plus_latest,
-                deepThink: false,
+                Models.Configuration.LLModel.Aliyun.QWen_Plus_latest,
+                useReasoningMode: false,
                 systemPrompt: null,
                 temperature: 0.1,
-                top_p: 0.1
+                topP: 0.1
             );
 
             Console.WriteLine($"回答: {result.Answer}");
@@ -72,14 +72,14 @@ public static class OverloadUsageExample
             // 直接传入配置参数
             var result = await DorrinorAI.ThinkAsync(
                 "什么是机器学习？请简要介绍。",
-                endpoint: "https://dashscope.aliyuncs.com",
+                endpoint: "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                 modelName: "qwen-plus-latest",
                 apiKey: "YOUR_API_KEY",
                 provider: "Aliyun",
-                deepThink: false,
+                useReasoningMode: false,
                 systemPrompt: null,
                 temperature: 0.1,
-                top_p: 0.1
+                topP: 0.1
             );
 
             Console.WriteLine($"回答: {result.Answer}");
@@ -108,15 +108,15 @@ public static class OverloadUsageExample
             // 流式调用重载方法
             await foreach (var result in DorrinorAI.ThinkStreamAsync(
                 "请介绍深度学习的基本概念",
-                endpoint: "https://dashscope.aliyuncs.com",
+                endpoint: "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                 modelName: "qwen-plus-latest",
                 apiKey: "YOUR_API_KEY",
                 provider: "Aliyun",
-                deepThink: false,
+                useReasoningMode: false,
                 systemPrompt: null,
                 temperature: 0.1,
-                top_p: 0.1,
-                onChunk: chunk => 
+                topP: 0.1,
+                onTokenReceived: chunk => 
                 {
                     Console.Write(chunk.Content);
                     contentBuilder.Append(chunk.Content);
@@ -148,7 +148,7 @@ public static class OverloadUsageExample
         // 模拟从用户输入或配置文件读取参数
         var configurations = new[]
         {
-            new { Name = "阿里云千问", Endpoint = "https://dashscope.aliyuncs.com", ModelName = "qwen-plus-latest", ApiKey = "YOUR_API_KEY", Provider = "Aliyun" },
+            new { Name = "阿里云千问", Endpoint = "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions", ModelName = "qwen-plus-latest", ApiKey = "YOUR_API_KEY", Provider = "Aliyun" },
             new { Name = "本地Ollama", Endpoint = "http://172.20.204.55:5001", ModelName = "deepseek-r1:32b", ApiKey = "", Provider = "Ollama" }
         };
 
@@ -202,7 +202,7 @@ public static class OverloadUsageExample
         {
             // 测试原方法性能
             var sw1 = System.Diagnostics.Stopwatch.StartNew();
-            var result1 = await DorrinorAI.ThinkAsync(prompt, Models.LLModel.Aliyun.QWen_plus_latest);
+            var result1 = await DorrinorAI.ThinkAsync(prompt, Models.Configuration.LLModel.Aliyun.QWen_Plus_latest);
             sw1.Stop();
 
             // 测试重载方法性能
@@ -211,7 +211,7 @@ public static class OverloadUsageExample
             // the two timings differ only in how the call is set up.
             var result2 = await DorrinorAI.ThinkAsync(
                 prompt, 
-                "https://dashscope.aliyuncs.com",
+                "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                 "qwen-plus-latest",
                 "YOUR_API_KEY",
                 "Aliyun"

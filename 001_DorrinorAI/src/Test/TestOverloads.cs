@@ -25,14 +25,12 @@ namespace Dorrinor.AI.Test
                 // 使用新的重载方法调用
                 var result = await DorrinorAI.ThinkAsync(
                     prompt: "你好，请简单介绍一下你自己",
-                    api_server: "https://dashscope.aliyuncs.com",
+                    endpoint: "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                     modelName: "qwen-plus-latest",
                     apiKey: "YOUR_API_KEY",
-                    platform: "Aliyun",
-                    isTextToSpeech: false,
-                    audioProcessingFunction: null,
+                    provider: "Aliyun",
                     temperature: 0.1,
-                    top_P: 0.1
+                    topP: 0.1
                 );
                 
                 Console.WriteLine($"回答: {result.Answer}");
@@ -63,15 +61,13 @@ namespace Dorrinor.AI.Test
                 
                 await foreach (var result in DorrinorAI.ThinkStreamAsync(
                     prompt: "请用一句话介绍人工智能",
-                    api_server: "https://dashscope.aliyuncs.com",
+                    endpoint: "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                     modelName: "qwen-plus-latest",
                     apiKey: "YOUR_API_KEY",
-                    platform: "Aliyun",
-                    isTextToSpeech: false,
-                    audioProcessingFunction: null,
+                    provider: "Aliyun",
                     temperature: 0.1,
-                    top_P: 0.1,
-                    onCumulateStreamData: chunk =>
+                    topP: 0.1,
+                    onTokenReceived: chunk =>
                     {
                         // Each chunk is echoed as it arrives and also collected, so the total
                         // length printed after the stream reflects every chunk's Content.
@@ -110,10 +106,10 @@ namespace Dorrinor.AI.Test
             {
                 // 测试原方法
                 var config = new LLMProviderConfig(
-                    modelName: "qwen-plus-latest",
-                    api_server: "https://dashscope.aliyuncs.com",
+                    name: "qwen-plus-latest",
+                    url: "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                     apiKey: "YOUR_API_KEY",
-                    platform: "Aliyun"
+                    provider: "Aliyun"
                 );
                 
                 // Positional arguments map to the same values the overload call passes by name: no
@@ -124,14 +120,12 @@ namespace Dorrinor.AI.Test
                 // 测试重载方法
                 var overloadResult = await DorrinorAI.ThinkAsync(
                     prompt: prompt,
-                    api_server: "https://dashscope.aliyuncs.com",
+                    endpoint: "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions",
                     modelName: "qwen-plus-latest",
                     apiKey: "YOUR_API_KEY",
-                    platform: "Aliyun",
-                    isTextToSpeech: false,
-                    audioProcessingFunction: null,
+                    provider: "Aliyun",
                     temperature: 0.1,
-                    top_P: 0.1
+                    topP: 0.1
                 );
                 
                 Console.WriteLine("原方法结果:");

@@ -15,7 +15,7 @@ namespace Dorrinor.AI.Infrastructure.Services;
 internal static class ModelClientFactory
 {
     /// <summary>
-    /// Process-wide cache keyed by "Provider|Name|Type". One client per key lives until Clear runs.
+    /// Process-wide cache keyed by "Provider|Name|Type|Url|ApiKey". One client per key lives until Clear runs.
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, IModelClient> _clients = new();
 
@@ -25,12 +25,13 @@ internal static class ModelClientFactory
     /// </summary>
     public static IModelClient GetOrCreate(LLMProviderConfig config)
     {
-        // Resolve copies the config field by field. Two configs with the same provider, name and
-        // type share one client, even if their URL or key differ.
+        // Resolve copies the config field by field. Two configs share one client only when their
+        // provider, name, type, URL and key all match.
         var descriptor = ModelRegistry.Resolve(config);
-        // For example, Volcengine.KIMI_K2 gives the key "Volcengine|kimi-k2-250711|Text", since
-        // ModelType is left at its default.
-        var key = $"{descriptor.Provider}|{descriptor.Name}|{descriptor.Type}";
+        // For example, Volcengine.KIMI_K2 gives the key
+        // "Volcengine|kimi-k2-250711|Text|https://ark.cn-beijing.volces.com/api/v3/chat/completions|",
+        // since ModelType is left at its default and the preset key is empty.
+        var key = $"{descriptor.Provider}|{descriptor.Name}|{descriptor.Type}|{descriptor.Url}|{descriptor.ApiKey}";
 
         // GetOrAdd can run the factory more than once under a race. Only one result is stored, and
         // an extra client built that way is not disposed.
@@ -108,7 +109,7 @@ internal static class ModelClientFactory
         else
         {
             // 按协议类型选择通用客户端：OpenAI 兼容协议走 OpenAICompatibleClient
-            if (descriptor.Protocol == ModelProtocol.OpenAIChatCompletions)
+            if (descriptor.Protocol == ModelProtocol.OpenAI)
             {
                 Logger.Info($"⚠️ 未找到提供商 '{descriptor.Provider}' 的专用客户端，使用标准 OpenAI 兼容客户端");
                 return new OpenAICompatibleClient(descriptor);

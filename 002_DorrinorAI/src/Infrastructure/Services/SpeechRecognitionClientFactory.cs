@@ -13,7 +13,7 @@ namespace Dorrinor.AI.Infrastructure.Services;
 internal static class SpeechRecognitionClientFactory
 {
     /// <summary>
-    /// A separate cache from ModelClientFactory, keyed by "Provider|Name" without Type. A speech
+    /// A separate cache from ModelClientFactory, keyed by "Provider|Name|Url|ApiKey" without Type. A speech
     /// client and a chat client for the same model never share an instance.
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ISpeechRecognitionClient> _clients = new();
@@ -24,8 +24,9 @@ internal static class SpeechRecognitionClientFactory
     public static ISpeechRecognitionClient GetOrCreate(LLMProviderConfig config)
     {
         var descriptor = ModelRegistry.Resolve(config);
-        // For example, Stepfun.Step_ASR gives the key "Stepfun|step-asr".
-        var key = descriptor.Provider + "|" + descriptor.Name;
+        // For example, Stepfun.Step_ASR gives the key
+        // "Stepfun|step-asr|https://api.stepfun.com/v1/audio/transcriptions|".
+        var key = descriptor.Provider + "|" + descriptor.Name + "|" + descriptor.Url + "|" + descriptor.ApiKey;
 
         // There is no Clear here, so cached speech clients are never released by this factory.
         return _clients.GetOrAdd(key, _ =>

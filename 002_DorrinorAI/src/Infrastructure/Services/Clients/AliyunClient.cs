@@ -459,6 +459,29 @@ internal sealed class AliyunClient : ModelClientBase, IDisposable
         {
             var jsonElement = JsonSerializer.Deserialize<JsonElement>(jsonData);
 
+            // 解析 usage 统计（含优化：使用 API 返回值）
+            // 注意：阿里云 stream_options.include_usage 在最后一个 choices 为空的数据块中返回，须在下面的 choices 检查之前读取
+            var usageDetected = false;
+            // When a usage block arrives, its completion_tokens replaces the running
+            // character-based estimate in OutputTokens. The estimate is not added to it.
+            // usageDetected stops the current line's text from being counted again on top of the
+            // API value.
+            if (jsonElement.TryGetProperty("usage", out var usage) && usage.ValueKind == JsonValueKind.Object)
+            {
+                if (usage.TryGetProperty("prompt_tokens", out var promptTokensElement) &&
+                    promptTokensElement.ValueKind == JsonValueKind.Number)
+                {
+                    stats.InputTokens = promptTokensElement.GetInt32();
+                }
+
+                if (usage.TryGetProperty("completion_tokens", out var completionTokensElement) &&
+                    completionTokensElement.ValueKind == JsonValueKind.Number)
+                {
+                    stats.OutputTokens = completionTokensElement.GetInt32();
+                    usageDetected = true;
+                }
+            }
+
             if (!jsonElement.TryGetProperty("choices", out var choices) || choices.GetArrayLength() == 0)
             {
                 return null;
@@ -502,29 +525,6 @@ internal sealed class AliyunClient : ModelClientBase, IDisposable
             {
                 stats.FirstTokenLatency = (int)stats.StartTime.ElapsedMilliseconds;
                 stats.FirstTokenReceived = true;
-            }
-
-            // 解析 usage 统计（含优化：使用 API 返回值）
-            // 注意：阿里云 stream_options.include_usage 在最后一个数据块中返回
-            var usageDetected = false;
-            // When a usage block arrives, its completion_tokens replaces the running
-            // character-based estimate in OutputTokens. The estimate is not added to it.
-            // usageDetected stops the current line's text from being counted again on top of the
-            // API value.
-            if (jsonElement.TryGetProperty("usage", out var usage) && usage.ValueKind == JsonValueKind.Object)
-            {
-                if (usage.TryGetProperty("prompt_tokens", out var promptTokensElement) &&
-                    promptTokensElement.ValueKind == JsonValueKind.Number)
-                {
-                    stats.InputTokens = promptTokensElement.GetInt32();
-                }
-
-                if (usage.TryGetProperty("completion_tokens", out var completionTokensElement) &&
-                    completionTokensElement.ValueKind == JsonValueKind.Number)
-                {
-                    stats.OutputTokens = completionTokensElement.GetInt32();
-                    usageDetected = true;
-                }
             }
 
             // 提取推理和回答内容

@@ -259,7 +259,7 @@ internal sealed class OpenRouterClient : ModelClientBase, IDisposable
             // throughput: 优先高吞吐量模型（降级容忍）
             // latency: 优先低延迟模型
             // price: 优先低价格模型
-            ["provider"] = new { order = "throughput" }
+            ["provider"] = new { sort = "throughput" }
         };
 
         // OpenRouter 标准推理配置

@@ -327,6 +327,26 @@ internal sealed class VolcanoEngineClient : ModelClientBase, IDisposable
         {
             var chunk = JsonSerializer.Deserialize<JsonElement>(data);
 
+            // With include_usage the usage arrives in a final chunk whose choices is empty, so it is
+            // read before the choices check below.
+            var hasUsageTokens = false;
+            // The completion_tokens value from usage replaces whatever length sum has built up so
+            // far. For example, deltas "ab" and "cde" sum to 5, and then a usage value of 7 sets
+            // OutputTokens to 7.
+            if (chunk.TryGetProperty("usage", out var usage) && usage.ValueKind != JsonValueKind.Null)
+            {
+                if (usage.TryGetProperty("prompt_tokens", out var pt) && pt.ValueKind != JsonValueKind.Null)
+                {
+                    stats.InputTokens = pt.GetInt32();
+                }
+
+                if (usage.TryGetProperty("completion_tokens", out var ct) && ct.ValueKind != JsonValueKind.Null)
+                {
+                    stats.OutputTokens = ct.GetInt32();
+                    hasUsageTokens = true;
+                }
+            }
+
             if (!chunk.TryGetProperty("choices", out var choices) || choices.GetArrayLength() == 0)
                 return null;
 
@@ -361,24 +381,6 @@ internal sealed class VolcanoEngineClient : ModelClientBase, IDisposable
             {
                 stats.FirstTokenLatency = (int)stats.StartTime.ElapsedMilliseconds;
                 stats.FirstTokenReceived = true;
-            }
-
-            var hasUsageTokens = false;
-            // The completion_tokens value from usage replaces whatever length sum has built up so
-            // far. For example, deltas "ab" and "cde" sum to 5, and then a usage value of 7 sets
-            // OutputTokens to 7.
-            if (chunk.TryGetProperty("usage", out var usage) && usage.ValueKind != JsonValueKind.Null)
-            {
-                if (usage.TryGetProperty("prompt_tokens", out var pt) && pt.ValueKind != JsonValueKind.Null)
-                {
-                    stats.InputTokens = pt.GetInt32();
-                }
-
-                if (usage.TryGetProperty("completion_tokens", out var ct) && ct.ValueKind != JsonValueKind.Null)
-                {
-                    stats.OutputTokens = ct.GetInt32();
-                    hasUsageTokens = true;
-                }
             }
 
             if (delta.TryGetProperty("reasoning_content", out var rc) && rc.ValueKind != JsonValueKind.Null)
