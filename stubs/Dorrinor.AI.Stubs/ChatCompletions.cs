@@ -64,7 +64,7 @@ internal static class ChatCompletions
         }
 
         var answer = ("收到：" + userText + " " + string.Join(" ", imageDescriptions)).TrimEnd();
-        var reasoning = wantsReasoning ? $"用户说的是「{userText}」，照原文复述并描述附带的图片。" : string.Empty;
+        var reasoning = wantsReasoning ? $"用户说的是「{userText}」，照原文复述{(imageDescriptions.Count > 0 ? "并描述附带的图片" : "")}。" : string.Empty;
         var usage = new JsonObject
         {
             ["prompt_tokens"] = promptTokens,

@@ -2,7 +2,8 @@
 // 协议：session.update → session.created / session.updated；input_audio_buffer.append 携带 base64 PCM16 16 kHz 单声道音频。
 // 服务端 VAD：每 100 ms 一帧，帧的 RMS 电平（0~1）超过会话 turn_detection.threshold 即为语音；语音后静音达到
 // silence_duration_ms 时该段结束。与真实服务一样，一段的转写（delta / completed）只在收到结束它的静音之后
-// （或客户端关闭、音频流结束时）才发送；转写文本由该段的序号、起点与时长计算得出（识别本身超出替身的范围）。
+// （或客户端关闭、音频流结束时）才发送，并且识别需要时间：转写在该段时长的 20%（实时率 0.2）之后才发出。
+// 转写文本由该段的序号、起点与时长计算得出（识别本身超出替身的范围）。
 using System.Buffers.Binary;
 using System.Net.WebSockets;
 using System.Text;
@@ -18,7 +19,11 @@ internal sealed class RealtimeAsr
     private const int FrameSamples = SampleRate / 10; // 100 ms
 
     private readonly WebSocket _socket;
+    private const double RealTimeFactor = 0.2;
+
     private readonly List<short> _frame = new(FrameSamples);
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private readonly List<Task> _recognitions = new();
     private double _threshold = 0.5;
     private int _silenceDurationMs = 800;
     private byte? _pendingByte;
@@ -73,6 +78,7 @@ internal sealed class RealtimeAsr
             {
                 // 客户端关闭即音频流结束：结束仍在进行的语音段
                 await EndSegmentAsync(_framesSeen * 100);
+                await Task.WhenAll(_recognitions);
                 await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
                 return;
             }
@@ -181,12 +187,23 @@ internal sealed class RealtimeAsr
         await SendAsync(new JsonObject { ["type"] = "input_audio_buffer.speech_stopped", ["audio_end_ms"] = endMs, ["item_id"] = itemId });
         await SendAsync(new JsonObject { ["type"] = "input_audio_buffer.committed", ["item_id"] = itemId });
         await SendAsync(new JsonObject { ["type"] = "conversation.item.created", ["item"] = new JsonObject { ["id"] = itemId, ["type"] = "message", ["role"] = "user" } });
+        var previous = _recognitions.Count > 0 ? _recognitions[^1] : Task.CompletedTask;
+        _recognitions.Add(RecognizeAsync(previous, _segmentIndex, itemId, transcript, TimeSpan.FromMilliseconds((endMs - startMs) * RealTimeFactor)));
+    }
+
+    /// <summary>
+    /// 识别耗时之后发出转写；各段的转写按段的顺序发出
+    /// </summary>
+    private async Task RecognizeAsync(Task previous, int index, string itemId, string transcript, TimeSpan recognitionTime)
+    {
+        await Task.Delay(recognitionTime);
+        await previous;
         await SendAsync(new JsonObject
         {
             ["type"] = "conversation.item.input_audio_transcription.delta",
             ["item_id"] = itemId,
             ["content_index"] = 0,
-            ["delta"] = $"第{_segmentIndex}段语音"
+            ["delta"] = $"第{index}段语音"
         });
         await SendAsync(new JsonObject
         {
@@ -205,8 +222,20 @@ internal sealed class RealtimeAsr
 
     private async Task SendAsync(JsonObject evt)
     {
-        if (_socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived)) return;
-        evt["event_id"] = "event_" + Guid.NewGuid().ToString("N");
-        await _socket.SendAsync(Encoding.UTF8.GetBytes(evt.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
+        await _sendLock.WaitAsync();
+        try
+        {
+            if (_socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived)) return;
+            evt["event_id"] = "event_" + Guid.NewGuid().ToString("N");
+            await _socket.SendAsync(Encoding.UTF8.GetBytes(evt.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        catch (WebSocketException)
+        {
+            // 客户端已断开：丢弃该事件
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 }
