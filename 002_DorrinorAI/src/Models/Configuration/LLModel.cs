@@ -125,7 +125,7 @@ public static class LLModel
 
         /// <summary>
         /// The model name matches the Providers["Ollama"] entry. The client cache key is built from
-        /// provider and name, so this preset always maps to one shared client.
+        /// provider, name, URL and key, so this preset always maps to one shared client.
         /// </summary>
         public static readonly LLMProviderConfig QWen3_8B
             = new("qwen3:8b-q8_0", BaseUrl, ApiKey, ProviderName);
