@@ -1,6 +1,7 @@
 // 替身服务（stand-in）：阿里云 DashScope 实时语音 WebSocket /api-ws/v1/realtime?model=...
 // 协议：session.update → session.created / session.updated；input_audio_buffer.append 携带 base64 PCM16 16 kHz 单声道音频。
-// 服务端 VAD：每 100 ms 一帧，帧的 RMS 电平（0~1）超过会话 turn_detection.threshold 即为语音；语音后静音达到
+// 服务端 VAD：每 100 ms 一帧；会话 turn_detection.threshold（0~1）是检测灵敏度，越高要求的声音越响：帧的 RMS 电平（0~1）
+// 超过 threshold / 50（0.5 → 0.01，即麦克风静音阈值的默认值）即为语音；语音后静音达到
 // silence_duration_ms 时该段结束。与真实服务一样，一段的转写（delta / completed）只在收到结束它的静音之后
 // （或客户端关闭、音频流结束时）才发送，并且识别需要时间：转写在该段时长的 20%（实时率 0.2）之后才发出。
 // 转写文本由该段的序号、起点与时长计算得出（识别本身超出替身的范围）。
@@ -161,7 +162,7 @@ internal sealed class RealtimeAsr
         var frameStartMs = _framesSeen * 100;
         _framesSeen++;
 
-        if (level > _threshold)
+        if (level > _threshold / 50)
         {
             _lastSpeechEndMs = frameStartMs + 100;
             if (_speechStartMs == null)

@@ -44,10 +44,10 @@ public class AudioTests
     [Fact]
     public async Task TranscribeStreamAsync_YieldsEverySegmentIncludingTheLast()
     {
-        var wav = Files.Write(".wav", Files.Wav(Files.TwoSegmentPcm()));
+        var pcm = Files.Write(".pcm", Files.TwoSegmentPcm());
 
         var chunks = new List<StreamChunk>();
-        await foreach (var chunk in AudioAI.TranscribeStreamAsync(wav, Realtime()))
+        await foreach (var chunk in AudioAI.TranscribeStreamAsync(pcm, Realtime()))
         {
             chunks.Add(chunk);
         }

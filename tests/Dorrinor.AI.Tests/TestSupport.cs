@@ -52,7 +52,7 @@ internal static class Files
     }
 
     /// <summary>
-    /// 16 kHz 单声道 16 位 PCM：静音 0.5 秒，音调 0.8 秒，静音 1.0 秒，音调 0.6 秒，静音 1.2 秒——两段“语音”
+    /// 16 kHz 单声道 16 位 PCM：静音 0.5 秒，音调 0.8 秒，静音 1.0 秒，音调 0.6 秒，静音 1.2 秒——两段正常说话音量（振幅 0.1）的“语音”
     /// </summary>
     public static byte[] TwoSegmentPcm()
     {
@@ -61,7 +61,7 @@ internal static class Files
         void Tone(double seconds)
         {
             for (var i = 0; i < (int)(16000 * seconds); i++)
-                samples.Add((short)(0.9 * short.MaxValue * Math.Sin(2 * Math.PI * 440 * i / 16000)));
+                samples.Add((short)(0.1 * short.MaxValue * Math.Sin(2 * Math.PI * 440 * i / 16000)));
         }
 
         Silence(0.5); Tone(0.8); Silence(1.0); Tone(0.6); Silence(1.2);
