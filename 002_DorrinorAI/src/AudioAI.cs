@@ -65,11 +65,15 @@ public static class AudioAI
             // 库自定义异常直接透传，保留原始类型与信息（含 SpeechRecognitionException）
             throw;
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller's own cancellation passes through unwrapped.
+            throw;
+        }
         catch (Exception ex)
         {
-            // Everything else is wrapped, including OperationCanceledException from
-            // cancellationToken. The original exception is kept as InnerException, and its message
-            // is appended to the new one.
+            // Everything else is wrapped. The original exception is kept as InnerException, and its
+            // message is appended to the new one.
             Logger.Error($"音频识别任务失败: {config.DisplayName}", ex);
             throw new DorrinorAIException($"音频识别失败: {ex.Message}", ex);
         }
@@ -705,6 +709,7 @@ public static class AudioAI
         // 启动录音任务
         _ = Task.Run(async () =>
         {
+            Exception? failure = null;
             try
             {
                 // StartRecordingAsync returning does not end the stream. The stream ends only on
@@ -715,9 +720,10 @@ public static class AudioAI
             }
             catch (Exception ex)
             {
-                // Errors from the session, including those passed through Error, are only logged
-                // here. The reader sees a normal end of the stream, not an exception.
+                // Errors from the session, including those passed through Error, end the reader's
+                // stream with a DorrinorAIException; a cancellation is handed on as it is.
                 Logger.Error("实时转录任务异常", ex);
+                failure = ex as OperationCanceledException ?? (Exception)new DorrinorAIException($"实时转录失败: {ex.Message}", ex);
             }
             finally
             {
@@ -726,7 +732,7 @@ public static class AudioAI
                 // them before the writer completes; completing in finally means ReadAllAsync ends
                 // on every path.
                 await session.DisposeAsync();
-                channel.Writer.Complete();
+                channel.Writer.Complete(failure);
             }
         }, cancellationToken);
 

@@ -36,7 +36,7 @@ public static class CodexAI
         string reasoningEffort = "medium",
         CancellationToken cancellationToken = default)
     {
-        return await PostForResultAsync("ask", prompt, model, reasoningEffort, cancellationToken);
+        return await PostForResultAsync("ask", prompt, model, reasoningEffort, cancellationToken, workingDir);
     }
 
     /// <summary>
@@ -118,7 +118,8 @@ public static class CodexAI
         string prompt,
         string model,
         string reasoningEffort,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        string? workingDir = null)
     {
         if (string.IsNullOrWhiteSpace(prompt))
             throw new ArgumentException("提示词不能为空", nameof(prompt));
@@ -127,10 +128,10 @@ public static class CodexAI
         {
             Logger.Info($"开始 Codex 分析任务: 模型={model}, 推理级别={reasoningEffort}");
 
-            var request = new CodexApiRequest(prompt, model, reasoningEffort);
+            var request = new CodexApiRequest(prompt, model, reasoningEffort, workingDir);
             var apiUrl = $"{ApiUrl.TrimEnd('/')}/api/codex/{endpoint}";
 
-            var response = await HttpClient.PostAsJsonAsync(apiUrl, request, cancellationToken)
+            using var response = await HttpClient.PostAsJsonAsync(apiUrl, request, cancellationToken)
                 .ConfigureAwait(false);
 
             if (!response.IsSuccessStatusCode)
@@ -173,7 +174,8 @@ public static class CodexAI
     private record CodexApiRequest(
         [property: JsonPropertyName("prompt")] string Prompt,
         [property: JsonPropertyName("model")] string Model,
-        [property: JsonPropertyName("reasoningEffort")] string ReasoningEffort);
+        [property: JsonPropertyName("reasoningEffort")] string ReasoningEffort,
+        [property: JsonPropertyName("workingDir"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? WorkingDir = null);
 
     private class CodexApiResponse
     {

@@ -802,14 +802,14 @@ namespace Dorrinor.AI
             {
                 Logger.Error("实时转录会话发生错误", ex);
                 // Faulting the completion source makes the background wait throw, and that
-                // exception is only logged there. The consumer's stream still ends normally and
-                // does not surface this exception.
+                // exception ends the consumer's stream.
                 completionSource.TrySetException(ex);
             };
 
             // 在后台任务中启动会话
-            _ = Task.Run(async () =>
+            var recording = Task.Run(async () =>
             {
+                Exception? failure = null;
                 // If the token is already cancelled when Task.Run is called, this delegate never
                 // runs and the writer is not completed here. The read loop with the same token
                 // then ends by throwing OperationCanceledException.
@@ -823,6 +823,7 @@ namespace Dorrinor.AI
                 catch (Exception ex)
                 {
                     Logger.Error("实时转录任务异常", ex);
+                    failure = ex as OperationCanceledException ?? (Exception)new DorrinorAIException($"实时转录失败: {ex.Message}", ex);
                 }
                 finally
                 {
@@ -830,19 +831,27 @@ namespace Dorrinor.AI
                     // (which waits for them) before the writer completes. Completing the writer in
                     // finally is what lets the read loop below finish.
                     await session.DisposeAsync();
-                    channel.Writer.Complete();
+                    channel.Writer.Complete(failure);
                 }
             }, cancellationToken);
 
-            // 从通道读取结果并返回（不返回原始音频数据）
-            await foreach (var chunk in channel.Reader.ReadAllAsync(cancellationToken))
+            try
             {
-                yield return chunk;
+                // 从通道读取结果并返回（不返回原始音频数据）
+                await foreach (var chunk in channel.Reader.ReadAllAsync(cancellationToken))
+                {
+                    yield return chunk;
+                }
             }
-
-            // Runs only when the read loop ends because the channel completed. Breaking out early,
-            // or a cancellation exception from the loop, leaves the iterator before this line.
-            await session.DisposeAsync();
+            finally
+            {
+                // Also runs when the consumer breaks out early or cancels: the wait above is ended,
+                // the background task disposes the session, and this call disposes it when that
+                // task never ran.
+                completionSource.TrySetResult(false);
+                await Task.WhenAny(recording);
+                await session.DisposeAsync();
+            }
         }
 
         internal static IRealtimeAudioSource CreateMicrophoneAudioSource(float silenceThreshold, int silenceDurationMs)

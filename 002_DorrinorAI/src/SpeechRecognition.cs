@@ -71,10 +71,15 @@ namespace Dorrinor.AI
                 // SDK exceptions pass through unchanged to avoid wrapping them twice.
                 throw;
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                // The caller's own cancellation passes through unwrapped.
+                throw;
+            }
             catch (Exception ex)
             {
-                // Everything else, including an OperationCanceledException from the token, is
-                // logged and rethrown as DorrinorAIException with the original as inner exception.
+                // Everything else is logged and rethrown as DorrinorAIException with the original
+                // as inner exception.
                 Infrastructure.Logging.Logger.Error($"语音识别任务失败: {config.DisplayName}", ex);
                 throw new Infrastructure.Exceptions.DorrinorAIException($"语音识别失败: {ex.Message}", ex);
             }

@@ -1,5 +1,5 @@
 // 替身服务（stand-in）：Codex 代理——POST /api/codex/ask 与 /api/codex/ask-text 返回 {"result": ...}，
-// POST /api/codex/ask-stream 以文本行返回；答复由 prompt、model 与 reasoningEffort 计算得出。
+// POST /api/codex/ask-stream 以文本行返回；答复由 prompt、model、reasoningEffort 与可选的 workingDir 计算得出。
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 
@@ -13,6 +13,7 @@ internal static class Codex
         var prompt = body?["prompt"]?.GetValue<string>();
         var model = body?["model"]?.GetValue<string>() ?? string.Empty;
         var effort = body?["reasoningEffort"]?.GetValue<string>() ?? string.Empty;
+        var workingDir = body?["workingDir"]?.GetValue<string>();
         if (string.IsNullOrWhiteSpace(prompt))
         {
             await StandIn.WriteErrorAsync(context, 400, "prompt is required");
@@ -24,7 +25,7 @@ internal static class Codex
             return;
         }
 
-        var lines = new[] { $"[{model} · {effort}] {action}" }.Concat(prompt.Split('\n').Select(line => "> " + line));
+        var lines = new[] { $"[{model} · {effort}] {action}" + (workingDir is null ? "" : $" @ {workingDir}") }.Concat(prompt.Split('\n').Select(line => "> " + line));
         switch (action)
         {
             case "ask":

@@ -10,8 +10,8 @@ public class AudioTests
     private static LLMProviderConfig Stepfun(string apiKey = "sk-test")
         => new("step-asr", Server.Url + "/v1/audio/transcriptions", apiKey, "Stepfun");
 
-    private static LLMProviderConfig Realtime()
-        => new("qwen3-asr-flash-realtime", Server.WebSocketUrl + "/api-ws/v1/realtime", "sk-test", "Aliyun");
+    private static LLMProviderConfig Realtime(string model = "qwen3-asr-flash-realtime")
+        => new(model, Server.WebSocketUrl + "/api-ws/v1/realtime", "sk-test", "Aliyun");
 
     [Fact]
     public async Task TranscribeAsync_UploadsTheWavToStepfun()
@@ -39,6 +39,8 @@ public class AudioTests
         Assert.Contains("不支持的语音识别提供商", unknown.Message);
 
         await Assert.ThrowsAsync<DorrinorAIException>(() => AudioAI.TranscribeAsync(wav, "whisper", "w1", "sk-test"));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => AudioAI.TranscribeAsync(wav, Stepfun(), new CancellationToken(true)));
     }
 
     [Fact]
@@ -68,6 +70,28 @@ public class AudioTests
 
         Assert.Contains(chunks, c => c.StartsWith("第1段语音"));
         Assert.Contains(chunks, c => c.StartsWith("第2段语音"));
+
+        var source = new PcmSource(Files.TwoSegmentPcm(), staysOpen: true);
+        await foreach (var _ in DorrinorAI.TranscribeStreamAsync(source, Realtime()))
+        {
+            break;
+        }
+        Assert.True(source.Disposed);
+    }
+
+    [Fact]
+    public async Task RealtimeStreams_EndWithTheErrorWhenTheServiceRefuses()
+    {
+        var refused = await Assert.ThrowsAsync<DorrinorAIException>(async () =>
+        {
+            await foreach (var _ in AudioAI.TranscribeStreamAsync(new PcmSource(Files.TwoSegmentPcm()), Realtime("error-401"))) { }
+        });
+        Assert.Contains("401", refused.Message);
+
+        await Assert.ThrowsAsync<DorrinorAIException>(async () =>
+        {
+            await foreach (var _ in DorrinorAI.TranscribeStreamAsync(new PcmSource(Files.TwoSegmentPcm()), Realtime("error-401"))) { }
+        });
     }
 
     [Fact]

@@ -13,8 +13,8 @@ public class CodexTests
     [Fact]
     public async Task AskAskTextAndAskStream_ReachTheConfiguredProxy()
     {
-        var ask = await CodexAI.AskAsync("检查代码", model: "gpt-5.4", reasoningEffort: "high");
-        Assert.Equal("[gpt-5.4 · high] ask\n> 检查代码", ask);
+        var ask = await CodexAI.AskAsync("检查代码", "/repo/app", model: "gpt-5.4", reasoningEffort: "high");
+        Assert.Equal("[gpt-5.4 · high] ask @ /repo/app\n> 检查代码", ask);
 
         var text = await CodexAI.AskTextAsync("写总结");
         Assert.Equal("[gpt-5.4 · medium] ask-text\n> 写总结", text);

@@ -100,9 +100,9 @@ internal static class Files
 }
 
 /// <summary>
-/// 自定义音频源：以 100 ms 一块送出给定的 PCM 数据
+/// 自定义音频源：以 100 ms 一块送出给定的 PCM 数据；staysOpen 时随后像麦克风一样等到取消为止
 /// </summary>
-internal sealed class PcmSource(byte[] pcm) : IRealtimeAudioSource
+internal sealed class PcmSource(byte[] pcm, bool staysOpen = false) : IRealtimeAudioSource
 {
     public async IAsyncEnumerable<byte[]> GetAudioChunksAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
@@ -111,7 +111,14 @@ internal sealed class PcmSource(byte[] pcm) : IRealtimeAudioSource
             await Task.Yield();
             yield return chunk;
         }
+        if (staysOpen) await Task.Delay(Timeout.Infinite, cancellationToken);
     }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public bool Disposed { get; private set; }
+
+    public ValueTask DisposeAsync()
+    {
+        Disposed = true;
+        return ValueTask.CompletedTask;
+    }
 }

@@ -34,8 +34,8 @@ internal class StepfunService : Dorrinor.AI.Infrastructure.Services.Abstractions
     /// </summary>
     public async Task<string> TranscribeAudioAsync(byte[] audioData, string format)
     {
-        // This path sends the audio base64 in a JSON body to _config.Url and expects a JSON reply
-        // with a "text" property; a missing property throws KeyNotFoundException.
+        // This path sends the audio base64 in a JSON body to _config.Url; with response_format
+        // "text" the reply body is the transcript itself.
         var audioBase64 = Convert.ToBase64String(audioData);
         var requestData = new
         {
@@ -69,10 +69,7 @@ internal class StepfunService : Dorrinor.AI.Infrastructure.Services.Abstractions
             throw new HttpRequestException($"Response status code does not indicate success: {response.StatusCode} ({response.ReasonPhrase}). Error: {errorContent}");
         }
         
-        var responseContent = await response.Content.ReadAsStringAsync();
-        var result = JsonSerializer.Deserialize<JsonElement>(responseContent);
-        
-        return result.GetProperty("text").GetString() ?? "";
+        return await response.Content.ReadAsStringAsync();
     }
 
     /// <summary>

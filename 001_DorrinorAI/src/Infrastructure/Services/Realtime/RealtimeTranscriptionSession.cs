@@ -130,6 +130,7 @@ namespace Dorrinor.AI.Infrastructure.Services.Realtime
         }
 
         private readonly List<byte> _audioBuffer = new();
+        private Task _sendTask = Task.CompletedTask;
 
         /// <summary>
         /// 处理音频数据可用事件
@@ -184,11 +185,13 @@ namespace Dorrinor.AI.Infrastructure.Services.Realtime
                 {
                     // 实时模式：直接发送
                     // 注意：不能使用 await，因为这会阻塞 WaveIn 回调线程，导致录音停止
-                    // 发送采用 fire-and-forget
-                    _ = Task.Run(async () => 
+                    // 发送采用 fire-and-forget，每次发送先等待上一次发送完成，保证音频顺序
+                    var previousSend = _sendTask;
+                    _sendTask = Task.Run(async () => 
                     {
                         try 
                         {
+                            await previousSend;
                             await _realtimeClient.SendAudioAsync(audioData);
                         }
                         catch (Exception ex)

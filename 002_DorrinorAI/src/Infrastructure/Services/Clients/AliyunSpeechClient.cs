@@ -57,7 +57,8 @@ internal sealed class AliyunSpeechClient : ISpeechRecognitionClient
 
     /// <summary>
     /// Throws ArgumentException or FileNotFoundException before the try block, so those reach the
-    /// caller unwrapped; everything after is reported as DorrinorAIException.
+    /// caller unwrapped; everything after, except the caller's own cancellation, is reported as
+    /// DorrinorAIException.
     /// </summary>
     public async Task<string> TranscribeAsync(string audioFilePath, CancellationToken cancellationToken = default)
     {
@@ -186,11 +187,15 @@ internal sealed class AliyunSpeechClient : ISpeechRecognitionClient
             Logger.Error("阿里云网络请求失败: " + ex.Message, ex);
             throw new DorrinorAIException("阿里云网络请求失败: " + ex.Message, ex);
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller's own cancellation passes through as it is, not as a timeout.
+            throw;
+        }
         catch (TaskCanceledException ex)
         {
             Logger.Error($"阿里云请求超时: {ex.Message}", ex);
-            // TaskCanceledException covers both the five-minute HttpClient timeout and caller
-            // cancellation; both are reported as a timeout.
+            // What reaches here is the five-minute HttpClient timeout, reported as a timeout.
             throw new DorrinorAIException("阿里云请求超时,请检查网络连接或稍后重试", ex);
         }
         catch (Exception ex)
@@ -234,9 +239,8 @@ internal sealed class AliyunSpeechClient : ISpeechRecognitionClient
     {
         try
         {
-            // The JsonDocument is not disposed, so its pooled buffers are left to the garbage
-            // collector.
-            var result = JsonDocument.Parse(responseBody).RootElement;
+            using var document = JsonDocument.Parse(responseBody);
+            var result = document.RootElement;
 
             if (!result.TryGetProperty("output", out var output))
             {

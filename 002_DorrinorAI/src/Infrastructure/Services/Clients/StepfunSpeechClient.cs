@@ -143,7 +143,7 @@ internal sealed class StepfunSpeechClient : ISpeechRecognitionClient, IDisposabl
             }
 
             // A body that is not valid JSON throws here and is wrapped by the general catch below.
-            var document = JsonDocument.Parse(responseBody);
+            using var document = JsonDocument.Parse(responseBody);
 
             // 提取 text 字段
             if (!document.RootElement.TryGetProperty("text", out var textElement))
@@ -170,6 +170,11 @@ internal sealed class StepfunSpeechClient : ISpeechRecognitionClient, IDisposabl
         {
             Logger.Error($"Stepfun 网络请求失败: {ex.Message}", ex);
             throw new DorrinorAIException($"Stepfun 网络请求失败: {ex.Message}", ex);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller's own cancellation passes through as it is, not as a timeout.
+            throw;
         }
         catch (TaskCanceledException ex)
         {
