@@ -108,7 +108,7 @@ internal sealed class PcmSource(byte[] pcm, bool staysOpen = false) : IRealtimeA
     {
         foreach (var chunk in pcm.Chunk(3200))
         {
-            await Task.Yield();
+            await Task.Delay(1);
             yield return chunk;
         }
         if (staysOpen) await Task.Delay(Timeout.Infinite, cancellationToken);

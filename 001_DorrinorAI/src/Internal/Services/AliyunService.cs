@@ -93,11 +93,12 @@ internal class AliyunService : BaseLLMService
         await using var stream = await response.Content.ReadAsStreamAsync();
         using var reader = new StreamReader(stream);
 
-        // Cancellation stops the loop quietly without throwing. The consumer sees the stream end
-        // early, not an exception.
-        while (!reader.EndOfStream && !options.CancellationToken.IsCancellationRequested)
+        // Cancellation between lines stops the loop quietly, and the consumer sees the stream end
+        // early; one that lands during a read throws instead.
+        string? line;
+        while (!options.CancellationToken.IsCancellationRequested &&
+               (line = await reader.ReadLineAsync(options.CancellationToken)) != null)
         {
-            var line = await reader.ReadLineAsync();
             // Only server-sent-event data lines carry payloads. Blank keep-alive lines and other
             // event fields are skipped.
             if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("data: "))

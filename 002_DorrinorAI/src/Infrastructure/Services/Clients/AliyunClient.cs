@@ -97,7 +97,7 @@ internal sealed class AliyunClient : ModelClientBase, IDisposable
 
             Logger.Info($"阿里云通义千问非流式响应接收完成，耗时: {sw.ElapsedMilliseconds}ms");
 
-            return ParseNonStreamResponse(responseContent, sw);
+            return ParseNonStreamResponse(responseContent, sw, prompt.Length);
         }
         catch (DorrinorAIException)
         {
@@ -297,7 +297,7 @@ internal sealed class AliyunClient : ModelClientBase, IDisposable
     /// <summary>
     /// 解析非流式响应
     /// </summary>
-    private ChatResult ParseNonStreamResponse(string responseContent, Stopwatch sw)
+    private ChatResult ParseNonStreamResponse(string responseContent, Stopwatch sw, int promptLength)
     {
         try
         {
@@ -363,7 +363,7 @@ internal sealed class AliyunClient : ModelClientBase, IDisposable
 
             // 优化：优先使用 API 返回的统计数据
             // 后备方案：仅当 API 未返回数据时使用消息长度
-            var finalInputTokens = inputTokens > 0 ? inputTokens : answer.Length;
+            var finalInputTokens = inputTokens > 0 ? inputTokens : promptLength;
             // The fallback counts characters, not tokens. For example, 40 reasoning characters and
             // 60 answer characters give 100.
             var finalOutputTokens = outputTokens > 0 ? outputTokens : reasoning.Length + answer.Length;
@@ -407,9 +407,10 @@ internal sealed class AliyunClient : ModelClientBase, IDisposable
 
         // When cancellation is requested the loop stops and returns the text gathered so far. It
         // does not throw from this check.
-        while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
+        string? line;
+        while (!cancellationToken.IsCancellationRequested &&
+               (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
         {
-            var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
             // Blank lines separate server-sent events and hold no data.
             if (string.IsNullOrWhiteSpace(line))
             {

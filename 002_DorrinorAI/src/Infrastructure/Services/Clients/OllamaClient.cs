@@ -359,9 +359,10 @@ internal sealed class OllamaClient : ModelClientBase, IDisposable
         // If cancellation is requested the loop exits quietly and returns whatever text has built
         // up so far; the caller then still builds and yields a result from that partial text. A
         // cancellation during ReadLineAsync throws instead.
-        while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
+        string? line;
+        while (!cancellationToken.IsCancellationRequested &&
+               (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
         {
-            var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(line))
                 continue;
 

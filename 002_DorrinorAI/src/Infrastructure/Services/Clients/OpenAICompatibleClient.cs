@@ -207,11 +207,14 @@ internal sealed class OpenAICompatibleClient : ModelClientBase, IDisposable
             
             string content;
             int inputTokens, outputTokens;
+            string? finishReason = null;
             
             if (root.TryGetProperty("choices", out var choicesElement) && 
                 choicesElement.GetArrayLength() > 0)
             {
                 var firstChoice = choicesElement[0];
+                if (firstChoice.TryGetProperty("finish_reason", out var fr) && fr.ValueKind == JsonValueKind.String)
+                    finishReason = fr.GetString();
                 
                 var message = firstChoice.GetProperty("message");
                 content = message.GetProperty("content").GetString() ?? string.Empty;
@@ -249,7 +252,7 @@ internal sealed class OpenAICompatibleClient : ModelClientBase, IDisposable
                     : 0,
                 Reasoning = reasoningText,
                 Answer = answerText,
-                FinishReason = "stop"
+                FinishReason = finishReason ?? "stop"
             };
         }
         catch (JsonException ex)
@@ -277,9 +280,10 @@ internal sealed class OpenAICompatibleClient : ModelClientBase, IDisposable
 
         // Cancellation ends the loop quietly and the partial text is returned as a normal result;
         // ReadLineAsync may instead throw if cancellation lands during a read.
-        while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
+        string? line;
+        while (!cancellationToken.IsCancellationRequested &&
+               (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
         {
-            var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(line)) continue;
 
             var chunk = ProcessStreamLine(line, stats, ref currentState);
@@ -321,6 +325,8 @@ internal sealed class OpenAICompatibleClient : ModelClientBase, IDisposable
                 return null;
 
             var firstChoice = choicesElement[0];
+            if (firstChoice.TryGetProperty("finish_reason", out var fr) && fr.ValueKind == JsonValueKind.String)
+                stats.FinishReason = fr.GetString();
             if (!firstChoice.TryGetProperty("delta", out var deltaElement)) return null;
 
             // First-token latency is taken at the first line that has a delta, even when that

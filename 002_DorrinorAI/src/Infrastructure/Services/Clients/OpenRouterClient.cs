@@ -84,7 +84,7 @@ internal sealed class OpenRouterClient : ModelClientBase, IDisposable
             var responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             Logger.Info($"OpenRouter 非流式响应接收完成，耗时: {sw.ElapsedMilliseconds}ms");
             
-            return ParseNonStreamResponse(responseContent, sw);
+            return ParseNonStreamResponse(responseContent, sw, prompt.Length);
         }
         catch (DorrinorAIException)
         {
@@ -283,7 +283,7 @@ internal sealed class OpenRouterClient : ModelClientBase, IDisposable
     /// <summary>
     /// 解析非流式响应
     /// </summary>
-    private ChatResult ParseNonStreamResponse(string responseContent, Stopwatch sw)
+    private ChatResult ParseNonStreamResponse(string responseContent, Stopwatch sw, int promptLength)
     {
         try
         {
@@ -336,7 +336,7 @@ internal sealed class OpenRouterClient : ModelClientBase, IDisposable
             // OutputTokens 150.
             return new ChatResult
             {
-                InputTokens = inputTokens > 0 ? inputTokens : answer.Length,
+                InputTokens = inputTokens > 0 ? inputTokens : promptLength,
                 OutputTokens = outputTokens > 0 ? outputTokens : (reasoning.Length + answer.Length),
                 ReasoningTokens = reasoning.Length,
                 AnswerTokens = answer.Length,
@@ -374,9 +374,10 @@ internal sealed class OpenRouterClient : ModelClientBase, IDisposable
 
         // Cancellation between lines ends the loop quietly and keeps the partial text.
         // Cancellation during a read throws, and the caller wraps that.
-        while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
+        string? line;
+        while (!cancellationToken.IsCancellationRequested &&
+               (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
         {
-            var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(line)) continue;
 
             var chunk = ProcessStreamLine(line, stats);

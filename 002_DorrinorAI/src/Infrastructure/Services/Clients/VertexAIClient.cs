@@ -123,9 +123,10 @@ internal sealed class VertexAIClient : ModelClientBase, IDisposable
             var reasoningBuilder = new StringBuilder();
             var answerBuilder = new StringBuilder();
 
-            while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
+            string? line;
+            while (!cancellationToken.IsCancellationRequested &&
+                   (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
             {
-                var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
                 // 只处理 SSE 的 data 行
                 if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("data: ")) continue;
 

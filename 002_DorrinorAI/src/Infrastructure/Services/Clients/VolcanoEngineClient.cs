@@ -60,7 +60,7 @@ internal sealed class VolcanoEngineClient : ModelClientBase, IDisposable
             var responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             Logger.Info($"火山引擎非流式响应接收完成，耗时: {sw.ElapsedMilliseconds}ms");
 
-            return ParseNonStreamResponse(responseContent, sw);
+            return ParseNonStreamResponse(responseContent, sw, prompt.Length);
         }
         catch (DorrinorAIException) { throw; }
         catch (Exception ex)
@@ -209,7 +209,7 @@ internal sealed class VolcanoEngineClient : ModelClientBase, IDisposable
         return body;
     }
 
-    private ChatResult ParseNonStreamResponse(string responseContent, Stopwatch sw)
+    private ChatResult ParseNonStreamResponse(string responseContent, Stopwatch sw, int promptLength)
     {
         try
         {
@@ -258,7 +258,7 @@ internal sealed class VolcanoEngineClient : ModelClientBase, IDisposable
 
             return new ChatResult
             {
-                InputTokens = inputTokens > 0 ? inputTokens : answerText.Length,
+                InputTokens = inputTokens > 0 ? inputTokens : promptLength,
                 OutputTokens = outputTokens > 0 ? outputTokens : reasoningText.Length + answerText.Length,
                 ReasoningTokens = reasoningText.Length,
                 AnswerTokens = answerText.Length,
@@ -289,9 +289,10 @@ internal sealed class VolcanoEngineClient : ModelClientBase, IDisposable
         var answerBuilder = new StringBuilder();
 
         // Cancellation ends the loop, and the text gathered so far is returned.
-        while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
+        string? line;
+        while (!cancellationToken.IsCancellationRequested &&
+               (line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
         {
-            var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
             // Blank lines separate SSE events and are skipped.
             if (string.IsNullOrWhiteSpace(line)) continue;
 

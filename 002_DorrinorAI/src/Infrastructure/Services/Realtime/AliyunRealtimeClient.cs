@@ -181,23 +181,25 @@ internal sealed class AliyunRealtimeClient : IAsyncDisposable
     {
         var messageBuffer = new StringBuilder();
         // A server message larger than 8192 bytes arrives over several reads and is joined in
-        // messageBuffer until EndOfMessage.
+        // messageBuffer until EndOfMessage; the decoder keeps a character split across two reads.
         var buffer = new byte[8192];
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
         Logger.Info($"{GetTimestamp()} 开始监听WebSocket消息...");
 
         try
         {
-            // Cancellation from DisposeAsync ends this loop through OperationCanceledException,
-            // which is logged but not raised as Error.
+            // The server's reply to DisposeAsync's close ends this loop; a cancellation ends it
+            // through OperationCanceledException, which is logged but not raised as Error.
             while (_webSocket.State == WebSocketState.Open && !_cts.Token.IsCancellationRequested)
             {
                 var result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), _cts.Token);
 
                 if (result.MessageType == WebSocketMessageType.Text)
                 {
-                    var chunk = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                    messageBuffer.Append(chunk);
+                    var charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                    messageBuffer.Append(chars, 0, charCount);
 
                     if (result.EndOfMessage)
                     {
@@ -390,17 +392,17 @@ internal sealed class AliyunRealtimeClient : IAsyncDisposable
         {
             // 等待2秒让服务端处理完剩余的转录结果（避免截断音频末尾）
             await Task.Delay(2000);
-            _cts.Cancel();
 
             if (_webSocket.State == WebSocketState.Open)
             {
-                // CancellationToken.None because _cts is already cancelled and would abort the
-                // close handshake.
+                // Closing comes before cancelling: cancelling the receive loop's pending read
+                // would abort the socket and skip the close handshake, whose reply ends that loop.
                 await _webSocket.CloseAsync(
                     WebSocketCloseStatus.NormalClosure,
                     "Client closing",
                     CancellationToken.None);
             }
+            _cts.Cancel();
 
             if (_transcriptions.Count > 0)
             {

@@ -16,6 +16,7 @@ internal sealed class RealtimeTranscriptionSession : IRealtimeTranscriptionSessi
     private readonly AliyunRealtimeClient _realtimeClient;
 
     private CancellationTokenSource? _streamCts;
+    private Task? _streamTask;
     private bool _disposed;
     private bool _isRecording;
     private bool _speechRaised;
@@ -126,11 +127,13 @@ internal sealed class RealtimeTranscriptionSession : IRealtimeTranscriptionSessi
             // chunk.
             _speechRaised = false;
 
-            // The loop runs detached and is not awaited; its failures surface only through the
-            // Error event, never to the caller of StartRecordingAsync.
-            _ = Task.Run(() => StreamAudioAsync(_streamCts.Token), _streamCts.Token);
-
+            // Set before the loop starts, so a source that ends at once still leaves it cleared.
             _isRecording = true;
+
+            // The loop runs detached and is awaited only by DisposeAsync; its failures surface only
+            // through the Error event, never to the caller of StartRecordingAsync.
+            _streamTask = Task.Run(() => StreamAudioAsync(_streamCts.Token), _streamCts.Token);
+
             Logger.Info("✅ 实时语音转录已启动");
         }
         catch (Exception ex)
@@ -176,9 +179,13 @@ internal sealed class RealtimeTranscriptionSession : IRealtimeTranscriptionSessi
 
         try
         {
-            // Stopping first cancels the send loop before the token source and audio source are
-            // disposed below.
+            // Stopping first cancels the send loop, and the wait lets it end before the token
+            // source, audio source and client are disposed below.
             await StopRecordingAsync();
+            if (_streamTask != null)
+            {
+                await Task.WhenAny(_streamTask);
+            }
 
             if (_streamCts != null)
             {
@@ -246,8 +253,9 @@ internal sealed class RealtimeTranscriptionSession : IRealtimeTranscriptionSessi
                 await _realtimeClient.SendAudioAsync(audioChunk);
             }
 
-            // Reached when the source ends on its own; SpeechEnded fires only if at least one
-            // chunk was sent.
+            // Reached when the source ends on its own, which also ends recording; SpeechEnded fires
+            // only if at least one chunk was sent.
+            _isRecording = false;
             NotifySpeechEnded();
         }
         catch (OperationCanceledException)
