@@ -143,11 +143,11 @@ internal class StepfunService : Dorrinor.AI.Infrastructure.Services.Abstractions
         content.Add(new StringContent("step-asr"), "model");
         content.Add(new StringContent("text"), "response_format");
         
-        var audioContent2 = new ByteArrayContent(audioBytes);
-        audioContent2.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue($"audio/{audioContent.InputAudio.Format}");
+        var audioFileContent = new ByteArrayContent(audioBytes);
+        audioFileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue($"audio/{audioContent.InputAudio.Format}");
         // The format string becomes both the MIME subtype and the file extension, e.g. "wav" gives
         // audio/wav and audio.wav.
-        content.Add(audioContent2, "file", $"audio.{audioContent.InputAudio.Format}");
+        content.Add(audioFileContent, "file", $"audio.{audioContent.InputAudio.Format}");
 
         var request = new HttpRequestMessage(HttpMethod.Post, "https://api.stepfun.com/v1/audio/transcriptions")
         {

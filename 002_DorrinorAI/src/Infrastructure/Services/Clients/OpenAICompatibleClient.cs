@@ -121,8 +121,7 @@ internal sealed class OpenAICompatibleClient : ModelClientBase, IDisposable
 
             var (reasoningText, answerText) = await ProcessStreamResponseAsync(
                 response, stats, onTokenReceived, cancellationToken).ConfigureAwait(false);
-            var result = BuildFinalResult(sw, stats, reasoningText, answerText, prompt.Length);
-            yield return result;
+            yield return BuildFinalResult(sw, stats, reasoningText, answerText, prompt.Length);
         }
         finally
         {
