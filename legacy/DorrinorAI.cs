@@ -21,11 +21,11 @@ public static class DorrinorAI
     /// <param name="options">配置选项委托</param>
     public static void Initialize(Action<DorrinorAIOptions> options)
     {
-        DorrinorAIOptions radOptions = new();
-        options(radOptions);
+        DorrinorAIOptions configuredOptions = new();
+        options(configuredOptions);
         // Only EnableChatLogging is copied into the static Logger. Other option values are dropped
         // after this call, and a later Initialize overwrites the flag for the whole process.
-        Logger.IsChatLoggingEnabled = radOptions.EnableChatLogging;
+        Logger.IsChatLoggingEnabled = configuredOptions.EnableChatLogging;
     }
 
     /// <summary>
